@@ -195,9 +195,9 @@ namespace DalvoZo
         string Full(string rel)
         {
             string p = Path.GetFullPath(Path.Combine(root, rel));
-            // root has no back slash on the end, so adding one here keeps a neighbour such as
+            // root has no separator on the end, so adding one here keeps a neighbour such as
             // Game2 from passing as Game. The game folder itself is refused too.
-            if (!p.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("path outside the game folder");
+            if (!p.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("path outside the game folder");
             return p;
         }
 
@@ -215,8 +215,8 @@ namespace DalvoZo
         public static string RunningGame(string root)
         {
             bool unknown = false;
-            // A trailing back slash, for the same reason as in Full.
-            string folder = Native.RealPath(Path.GetFullPath(root)).TrimEnd('\\') + "\\";
+            // A trailing separator, for the same reason as in Full.
+            string folder = Native.RealPath(Path.GetFullPath(root)).TrimEnd('\\') + Path.DirectorySeparatorChar;
             foreach (string name in GameNames)
             {
                 foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcessesByName(name))

@@ -187,7 +187,7 @@ namespace DalvoZo {
             // before closeAfter.
             if (r.Outcome == Outcome.RestartTool) { StartAgain = o.Again() + " /updated"; Close(); return; }
             if (closeAfter) { Close(); return; }
-            bool ok = r.Outcome == Outcome.Done || r.Outcome == Outcome.Repaired;
+            bool ok = r.Outcome == Outcome.AllFine || r.Outcome == Outcome.Repaired;
             bar.Value = ok ? 1000 : 0;
             // Cancelled is shown in normal colour, not as an error.
             Tell(r.Text, !ok && r.Outcome != Outcome.Cancelled);

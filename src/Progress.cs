@@ -1,0 +1,6 @@
+namespace DalvoZo {
+    class Progress {
+        public string Text;
+        public double Part;     // 0 to 1
+    }
+}
