@@ -126,7 +126,7 @@ namespace DalvoZo.Tests {
                 foreach (var f in new[] { "Data\\a.txt", "Data\\stray.txt", "Data\\deep\\stray.dat", "bin\\game.dll", "bin\\hook.dll", "bin\\readme.txt", "bad.asi" }) g.Put(f, f);
                 var e = NewEngine(g, s);
                 var extra = (List<string>)Call(e, "FindExtra", l.Load());
-                Assert.Equal(new[] { "Data\\deep\\stray.dat", "Data\\stray.txt", "bin\\hook.dll", "bad.asi" }, extra.OrderBy(x => x.StartsWith("Data") ? 0 : x.StartsWith("bin") ? 1 : 2).ThenBy(x => x));
+                Assert.Equal(new[] { "Data\\deep\\stray.dat", "Data\\stray.txt", "bad.asi", "bin\\hook.dll" }.OrderBy(x => x), extra.OrderBy(x => x));
                 foreach (var x in extra) Call(e, "MoveAway", x);
                 var moved = Directory.GetDirectories(g.At("_removed_by_repair")).Single();
                 Assert.Equal("Data\\deep\\stray.dat", File.ReadAllText(Path.Combine(moved, "Data", "deep", "stray.dat")));
