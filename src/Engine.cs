@@ -683,8 +683,11 @@ namespace DalvoZo
                         return ms.ToArray();
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    // An error answer such as 404 or 500 holds its connection until it is closed.
+                    WebException we = e as WebException;
+                    if (we != null && we.Response != null) we.Response.Close();
                     cancel.ThrowIfCancellationRequested();
                     if (tries == 2) throw;
                     // Three tries in all, with 700 ms and then 1400 ms between them.
