@@ -341,7 +341,7 @@ namespace DalvoZo
             foreach (Thread t in pool)
                 while (!t.Join(150))
                     Say("Checking files: " + done.ToString("N0") + " of " + m.Files.Count.ToString("N0"),
-                        (double)Interlocked.Read(ref bytes) / all * 1.0);
+                        (double)Interlocked.Read(ref bytes) / all);
             // Workers return quietly on a cancel and leave their remaining flags false, so this
             // throw has to come before the bad list is built from them.
             cancel.ThrowIfCancellationRequested();
