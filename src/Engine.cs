@@ -467,7 +467,7 @@ namespace DalvoZo
         /// lost is reset here, so each download run starts with a fresh count of downloads that
         /// gave up.
         /// </summary>
-        void Plan(List<FileRow> rows) { if (Native.IsLink(temp)) throw new IOException("the folder _repair_temp is a link to another place"); Directory.CreateDirectory(temp); total = got = 0; lost = 0; foreach (FileRow f in rows) total += f.BlobSize; }
+        void Plan(List<FileRow> rows) { if (Native.IsLink(temp)) throw new IOException("the folder " + TempName + " is a link to another place"); Directory.CreateDirectory(temp); total = got = 0; lost = 0; foreach (FileRow f in rows) total += f.BlobSize; }
 
         // --------------------------------------------------- downloading
 

@@ -10,7 +10,7 @@ namespace DalvoZo {
         // address list, in order: optional lines in DalvoZo.ini first, then the built-in one
         public static List<string> Urls(string root) {
             var list = new List<string>();
-            var ini = Path.Combine(root, "DalvoZo.ini");
+            var ini = Path.Combine(root, Engine.IniName);
             try {
                 if (File.Exists(ini)) {
                     foreach (var ln in File.ReadAllLines(ini)) {
