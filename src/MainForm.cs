@@ -84,18 +84,18 @@ namespace DalvoZo {
                 state.Text = "Waiting for the game to close...";
                 bar.Style = ProgressBarStyle.Marquee;
                 // Busy makes a new token source on every call, so the wait keeps its own.
-                var myToken = cancel;
+                var waitCancel = cancel;
                 Run(() => {
                     // Polling every 200 ms lets Cancel end the wait; ArgumentException means the
                     // process has already gone.
-                    try { using (var g = Process.GetProcessById(o.Wait)) while (!g.WaitForExit(200)) myToken.Token.ThrowIfCancellationRequested(); }
+                    try { using (var g = Process.GetProcessById(o.Wait)) while (!g.WaitForExit(200)) waitCancel.Token.ThrowIfCancellationRequested(); }
                     catch (OperationCanceledException) { }
                     catch (ArgumentException) { }
                     catch (Exception e) { Log.Write("wait: " + e.Message); }
                 }, () => {
                     Busy(false); bar.Style = ProgressBarStyle.Continuous;
                     if (closeAfter) { Close(); return; }
-                    if (myToken.IsCancellationRequested) { state.Text = "Stopped."; return; }
+                    if (waitCancel.IsCancellationRequested) { state.Text = "Stopped."; return; }
                     if (o.Auto) { Start(); return; }
                     state.Text = "Press Verify.";
                 });
